@@ -28,6 +28,9 @@ namespace MyTaskTracker
         /// comma-separated phone ids, as read by PhoneSet.
         /// </summary>
         [DataMember] public string Phones;      // телефоны-получатели: "1,3", пусто — всем
+
+        /// <summary>Folder names an existing file rather than a folder.</summary>
+        public bool IsFile { get { return !string.IsNullOrEmpty(Folder) && System.IO.File.Exists(Folder); } }
     }
 
     public static class PhoneSet

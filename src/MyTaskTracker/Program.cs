@@ -185,7 +185,7 @@ namespace MyTaskTracker
         public int RGroup;
 
         // it == null: создание задачи; иначе редактирование существующей
-        public TaskDialog(TaskItem it, string initFolder, System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<long, string>> phones)
+        public TaskDialog(TaskItem it, System.Collections.Generic.List<TaskGroup> groups, int groupIndex, System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<long, string>> phones)
             : base(it == null ? "НОВАЯ ЗАДАЧА" : "РЕДАКТИРОВАТЬ ЗАДАЧУ", UI.S(460), UI.S((phones == null || phones.Count <= 1) ? 420 : 420 + 2 + PhonePick.HeightFor(phones.Count) + 28))
         {
             int pad = UI.S(20);
@@ -236,15 +236,9 @@ namespace MyTaskTracker
             if (it != null) tbTitle.Text = it.Title;
             // Any status other than "new" or "work" shows as "Готово".
             cbStatus.SelectedIndex = it == null || it.Status == "new" ? 0 : (it.Status == "work" ? 1 : 2);
-            for (var n = Hist.RootGroup.Next; n != null; n = n.Next)
-            {
-                // The inbox group is left out of the list, so RGroup is an index into this
-                // filtered list, not into the full group chain.
-                if (n.Uid != Hist.InboxUid) cbGroup.Items.Add(n.Name);
-            }
-            GroupModel src = it == null ? Hist.Current : Hist.FindGroup(it.Folder);
-            // If the group name is not found, IndexOf returns -1 and the first group is selected.
-            cbGroup.SelectedIndex = Math.Max(0, cbGroup.Items.IndexOf(src.Name));
+            // RGroup is an index into the given groups, in the same order.
+            foreach (TaskGroup g in groups) cbGroup.Items.Add(g.Name);
+            cbGroup.SelectedIndex = groupIndex;
             if (it != null) tbDesc.Text = it.Desc;
             if (it != null && it.IsFile)
             {
@@ -258,7 +252,7 @@ namespace MyTaskTracker
             }
             else
             {
-                tbFolder.Text = initFolder ?? "";
+                tbFolder.Text = "";
             }
             AddOkCancel(y + UI.S(22), (s, e) =>
             {
