@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
@@ -47,6 +48,68 @@ namespace TrimBoard.Tests
                 Assert.Equal("Позвонить", d.RTitle);
                 Assert.Equal(1, d.RGroup);
                 Assert.Equal("new", d.RStatus);
+            }
+        }
+
+        [Fact]
+        public void ReminderDialogBuildsRepeatAndRefusesAWeekWithoutDays()
+        {
+            using (var d = new ReminderDialog(null, null, null))
+            {
+                d.Show();
+                d.Controls.OfType<TextBox>().First().Text = " Полив ";
+                var repeat = d.Controls.OfType<ComboBox>().First();
+                var save = d.Controls.OfType<Button>().First(b => b.Text == "Сохранить");
+                var days = d.Controls.OfType<Panel>().Single(p => p.Controls.OfType<CheckBox>().Count() == 7).Controls.OfType<CheckBox>().ToList();
+                repeat.SelectedIndex = 5;
+                foreach (var c in days) c.Checked = false;
+                save.PerformClick();
+                Assert.Equal(DialogResult.None, d.DialogResult);
+
+                days[1].Checked = true; days[3].Checked = true;
+                save.PerformClick();
+                Assert.Equal(DialogResult.OK, d.DialogResult);
+                Assert.Equal("Полив", d.RTitle);
+                Assert.Equal("week", d.RRepeat);
+                Assert.Equal("2,4", d.RDays);
+                Assert.Equal("pc", d.RVia);
+                Assert.Equal("both", d.RAlert);
+                Assert.Equal("pip", d.RSoundId);
+                Assert.Matches("^\\d{4}-\\d{2}-\\d{2} \\d{2}:00$", d.RWhen);
+            }
+            using (var d = new ReminderDialog(new Reminder { Title = "Вода", When = "2026-03-02 10:30", Repeat = "minutes", RepeatN = 45, Via = "phone" }, null, null))
+            {
+                d.Show();
+                d.Controls.OfType<Button>().First(b => b.Text == "Сохранить").PerformClick();
+                Assert.Equal(new[] { "2026-03-02 10:30", "minutes", "phone", "none" }, new[] { d.RWhen, d.RRepeat, d.RVia, d.RAlert });
+                Assert.Equal(45, d.RN);
+            }
+        }
+
+        [Fact]
+        public void ArchiveRestoresOnlyWhenEditingIsAllowed()
+        {
+            Environment.SetEnvironmentVariable("TRIMBOARD_DATA_DIR", Kit.TempDir());
+            var task = new TaskItem { Id = "t1", Title = "Старое", Archived = true, ArchivedAt = "2026-03-01 10:00" };
+            var data = AppData.Fresh();
+            data.Groups.Add(new TaskGroup { Id = "g", Name = "Мои", Tasks = new List<TaskItem> { task, new TaskItem { Id = "t2", Title = "Текущее" } } });
+            bool allowed = false;
+            int changed = 0;
+            using (var f = new ArchiveForm(data, delegate { changed++; }, w => allowed))
+            {
+                f.Show();
+                var list = f.Controls.OfType<Panel>().Single(p => p.AutoScroll);
+                Func<Button> restore = () => list.Controls.OfType<Panel>().SelectMany(r => r.Controls.OfType<Button>()).First(b => b.Text == "\uE845");
+                var row = list.Controls.OfType<Panel>().Last();
+                Assert.Contains(row.Controls.OfType<Label>(), l => l.Text.Contains("в архиве с 01.03.2026 10:00"));
+                restore().PerformClick();
+                Assert.True(task.Archived);
+                allowed = true;
+                restore().PerformClick();
+                Assert.False(task.Archived);
+                Assert.Equal(1, changed);
+                Assert.False(Store.Load().Groups[0].Tasks[0].Archived);
+                Assert.Contains(list.Controls.OfType<Label>(), l => l.Visible && l.Text.StartsWith("Архив пуст"));
             }
         }
     }
