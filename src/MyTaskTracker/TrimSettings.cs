@@ -297,7 +297,7 @@ namespace MyTaskTracker
             board = b;
             lblState = UI.Lbl("Загружаю список…", Theme.F(9f), Theme.Muted, Theme.Bg, UI.S(16), UI.S(50), ClientSize.Width - UI.S(32), UI.S(22));
             Controls.Add(lblState);
-            Reload();
+            Shown += delegate { Reload(); };
         }
 
         private void Reload()

@@ -204,5 +204,21 @@ namespace TrimBoard.Tests
             Assert.True(b.PushOff(out err));
             Assert.Equal(true, Held(b)["off"]);
         }
+
+        [Fact]
+        public void PhonesDialogListsTheLinkedPhonesOnceShown()
+        {
+            var b = Board();
+            Redeem(b, "Home");
+            Redeem(b, "Work");
+            using (var d = new PhonesDialog(b))
+            {
+                d.Show();
+                Func<string[]> names = () => d.Controls.OfType<System.Windows.Forms.Label>().Select(l => l.Text).Where(t => t == "Home" || t == "Work").ToArray();
+                var until = DateTime.Now.AddSeconds(10);
+                while (names().Length < 2 && DateTime.Now < until) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+                Assert.Equal(new[] { "Home", "Work" }, names());
+            }
+        }
     }
 }
