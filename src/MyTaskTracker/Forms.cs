@@ -84,7 +84,7 @@ public class ArchiveForm : BaseDialog {
         // Restoring needs edit permission; deleting does not ask for it, only for confirmation.
         // Save runs before the rebuild so the list is redrawn from persisted state.
         restore.Click+=delegate{if(canEdit!=null&&!canEdit(this))return;cur.Archived=false;Store.Save(data);Build();if(onChange!=null)onChange();};
-        ToolTip tr=new ToolTip();tr.SetToolTip(restore,"Вернуть в активные («"+g2.Name+"»)");row.Controls.Add(restore);
+        ToolTip tr=new ToolTip();row.Disposed+=delegate{tr.Dispose();};tr.SetToolTip(restore,"Вернуть в активные («"+g2.Name+"»)");row.Controls.Add(restore);
         Button del=UI.RoundBtn("\uE74D",Theme.Ico(8f),Theme.Muted,Theme.Inset,row.Width-UI.S(32),UI.S(10),UI.S(24));
         del.FlatAppearance.MouseOverBackColor=Theme.Red;
         del.Click+=delegate{

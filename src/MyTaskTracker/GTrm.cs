@@ -26,6 +26,7 @@ namespace MyTaskTracker
         [DataMember] public string SoundFile;   // свой файл для колонки, путь без кавычек
         [DataMember] public bool Lit;           // подсвечено в списке после срабатывания
         [DataMember] public string Phones;      // кому звонить на этот раз: подмножество «Моих номеров» через ';', null — всем включённым
+        [DataMember] public int MonthDay;       // «раз в месяц»: нужный день, когда в When он обрезан коротким месяцем; 0 — день из When
 
         /// <summary>
         /// MinValue means "no valid date" and is checked for throughout Recur and Fire.
@@ -145,7 +146,7 @@ namespace MyTaskTracker
                     const int plus = 14;
                     for (int i = skipped; i < from + plus; i++)
                     {
-                        var c = MonthPlus(at, i);
+                        var c = MonthPlus(at, i, r.MonthDay);
                         if (c > after) return c;
                     }
                     return DateTime.MinValue;
@@ -163,13 +164,13 @@ namespace MyTaskTracker
             return anchor.AddTicks((long)q * step.Ticks);
         }
 
-        // Тот же день и время через months месяцев; день обрезается до конца короткого месяца.
-        private static DateTime MonthPlus(DateTime a, int months)
+        // Тот же день (или wanted, если он больше) и время через months месяцев; день обрезается до конца короткого месяца.
+        private static DateTime MonthPlus(DateTime a, int months, int wanted)
         {
             // Month arithmetic runs from the 1st so AddMonths itself never clamps; the day is
             // clamped afterwards. Jan 31 plus 1 month gives Feb 28 or 29.
             var first = new DateTime(a.Year, a.Month, 1).AddMonths(months);
-            int day = Math.Min(a.Day, DateTime.DaysInMonth(first.Year, first.Month));
+            int day = Math.Min(Math.Max(a.Day, wanted), DateTime.DaysInMonth(first.Year, first.Month));
             return new DateTime(first.Year, first.Month, day, a.Hour, a.Minute, 0);
         }
 
@@ -283,6 +284,7 @@ namespace MyTaskTracker
             // Both dates are taken from the current When before it is moved forward below.
             var last = Recur.LastDue(r, now);
             var nextAt = Recur.NextAfter(r, now);
+            int want = r.Repeat == "month" ? Math.Max(r.MonthDay, at.Day) : 0;
             res.Due = last;
             // An occurrence more than 5 minutes old is not signalled. This also covers catching up
             // after the program was off.
@@ -307,8 +309,10 @@ namespace MyTaskTracker
             }
 
             // When moves to the next occurrence after now on every tick past due, even a missed
-            // one, so the same occurrence is never handled twice.
+            // one, so the same occurrence is never handled twice. A monthly day cut short by a
+            // shorter month stays in MonthDay, so the months after it get the day back.
             if (nextAt != DateTime.MinValue) r.When = nextAt.ToString(Reminder.TimeFormat, CultureInfo.InvariantCulture);
+            r.MonthDay = want > nextAt.Day ? want : 0;
             r.Notified = false;
             changed = true;
             return res;

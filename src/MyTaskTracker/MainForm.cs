@@ -1385,7 +1385,7 @@ namespace MyTaskTracker
         void ApplyDialog(Reminder r, ReminderDialog rd)
         {
             // The schedule is compared before the fields are overwritten; only a change of time or
-            // repetition clears Notified, so edits to text alone do not make it fire again.
+            // repetition clears Notified and MonthDay, so edits to text alone do not make it fire again.
             bool schedChanged = r.When != rd.RWhen || r.Repeat != rd.RRepeat ||
                 r.RepeatN != rd.RN || r.Days != rd.RDays;
             r.Title = rd.RTitle; r.Desc = rd.RDesc;
@@ -1393,7 +1393,7 @@ namespace MyTaskTracker
             r.Via = rd.RVia; r.Alert = rd.RAlert; r.SoundId = rd.RSoundId;
             r.SoundFile = rd.RSoundFile; r.Phones = rd.RPhones;
             r.Lit = false;
-            if (schedChanged) r.Notified = false; // новое время → сработает снова
+            if (schedChanged) { r.Notified = false; r.MonthDay = 0; } // новое время → сработает снова
         }
 
         void AddReminder()
@@ -1944,7 +1944,7 @@ namespace MyTaskTracker
                     else if (B) m.Result = (IntPtr)15;       // HTBOTTOM
                     else if (L) m.Result = (IntPtr)10;       // HTLEFT
                     else if (R) m.Result = (IntPtr)11;       // HTRIGHT
-                    else if (T) m.Result = (IntPtr)12;       // HTCAPTION
+                    else if (T) m.Result = (IntPtr)2;        // HTCAPTION
                 }
                 return;
             }

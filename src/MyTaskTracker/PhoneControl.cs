@@ -269,6 +269,7 @@ namespace MyTaskTracker
                 r.Done = false;
                 r.Notified = false;
                 r.Lit = false;
+                r.MonthDay = 0;
                 Reinsert(reminders, r);
                 return true;
             }

@@ -229,9 +229,9 @@ namespace MyTaskTracker
                     try
                     {
                         string kept = SoundKit.ImportFile(d.FileName);
-                        // Replacing an import from this same session deletes the earlier copy. The
-                        // earlier file is kept when soundFile still points at it.
-                        if (importedNow != null && importedNow != soundFile)
+                        // Replacing an import from this same session deletes the earlier copy, unless
+                        // it is the file just imported.
+                        if (importedNow != null && importedNow != kept)
                         {
                             try { File.Delete(Path.Combine(SoundKit.SoundsDir(), importedNow)); }
                             catch { }

@@ -30,8 +30,9 @@ namespace MyTaskTracker
 
         private static string Protect(string s)
         {
-            // Null and empty values are stored unchanged, so they never get the prefix.
-            if (string.IsNullOrEmpty(s)) return s;
+            // Null and empty values are stored unchanged, so they never get the prefix; a value that
+            // still holds the prefix could not be decrypted and is stored as it was read.
+            if (string.IsNullOrEmpty(s) || s.StartsWith(Prefix)) return s;
             try
             {
                 byte[] enc = ProtectedData.Protect(Encoding.UTF8.GetBytes(s), null, DataProtectionScope.CurrentUser);
@@ -42,7 +43,7 @@ namespace MyTaskTracker
 
         /// <summary>
         /// If decryption fails, for example under another Windows account, the value comes back
-        /// empty. The next Save then writes that empty value.
+        /// still encrypted, and the next Save writes it back unchanged.
         /// </summary>
         private static string Unprotect(string s)
         {
@@ -52,7 +53,7 @@ namespace MyTaskTracker
                 byte[] dec = ProtectedData.Unprotect(Convert.FromBase64String(s.Substring(Prefix.Length)), null, DataProtectionScope.CurrentUser);
                 return Encoding.UTF8.GetString(dec);
             }
-            catch { return ""; }
+            catch { return s; }
         }
 
         /// <summary>

@@ -15,7 +15,7 @@ namespace MyTaskTracker
         private Button btnCode, btnOpen, btnTest, btnUnlink, btnPolicy, btnCopy;
         private PictureBox qrBox;
         private System.Windows.Forms.Timer poll;
-        private int knownCount;
+        private int knownCount = -1;
         private CheckBox chkConsent, chkControl;
         private string code;
 
@@ -70,7 +70,7 @@ namespace MyTaskTracker
             btnCopy.Visible = false; btnCopy.Click += delegate { CopyCode(); }; Controls.Add(btnCopy);
             // The poll timer is started only after a code has been received, and it is released
             // when the form closes.
-            poll = new System.Windows.Forms.Timer(); poll.Interval = 3000; poll.Tick += delegate { CheckLinked(); }; FormClosed += delegate { poll.Stop(); poll.Dispose(); };
+            poll = new System.Windows.Forms.Timer(); poll.Interval = 3000; poll.Tick += delegate { CheckLinked(); }; FormClosed += delegate { poll.Stop(); poll.Dispose(); if (qrBox.Image != null) qrBox.Image.Dispose(); };
             int by2 = ClientSize.Height - UI.S(44);
             btnTest = UI.Btn("Проверить связь", Theme.F(9f), Theme.Text, Theme.Head, pad, by2, UI.S(130), UI.S(30));
             btnTest.Click += delegate { Test(); }; Controls.Add(btnTest);
@@ -195,6 +195,7 @@ namespace MyTaskTracker
             int n = m.GetLength(0), q = 4, s = Math.Max(2, UI.S(150) / (n + 2 * q));
             int pix = (n + 2 * q) * s;
             var bmp = new Bitmap(pix, pix);
+            if (qrBox.Image != null) qrBox.Image.Dispose();
             using (Graphics g = Graphics.FromImage(bmp))
             {
                 g.Clear(Color.White);

@@ -42,8 +42,11 @@ namespace MyTaskTracker
         {
             Button b = Btn(text, font, fore, back, x, y, d, d);
             // Using d - 1 keeps the ellipse inside the d×d bounds, so the edge is not clipped.
-            GraphicsPath gp = new GraphicsPath(); gp.AddEllipse(0, 0, d - 1, d - 1);
-            b.Region = new Region(gp);
+            using (GraphicsPath gp = new GraphicsPath())
+            {
+                gp.AddEllipse(0, 0, d - 1, d - 1);
+                b.Region = new Region(gp);
+            }
             return b;
         }
         public static Label Lbl(string text, Font font, Color fore, Color back, int x, int y, int w, int h)

@@ -107,6 +107,12 @@ namespace TrimBoard.Tests
             res = Fire.Tick(hourly, T("2026-03-02 09:10"), null, out changed);
             Assert.False(res.Missed || res.Fired);
             Assert.Equal("2026-03-02 10:00", hourly.When);
+            // A monthly repeat from the 31st fires on the 28th in February and keeps the 31st after it.
+            var monthly = R("2026-01-31 10:00", "month");
+            Fire.Tick(monthly, T("2026-01-31 10:00"), null, out changed);
+            Assert.Equal("2026-02-28 10:00", monthly.When);
+            Assert.True(Fire.Tick(monthly, T("2026-02-28 10:01"), null, out changed).Fired);
+            Assert.Equal("2026-03-31 10:00", monthly.When);
 
             // In quiet hours a repeat counts as fired but silent; a one-off is never silenced.
             var quiet = new Quiet { FromMin = 22 * 60, ToMin = 8 * 60 };

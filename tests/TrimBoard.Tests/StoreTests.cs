@@ -69,6 +69,11 @@ namespace TrimBoard.Tests
             Assert.Equal("", l.DataGroups[0].Items[1].Value);
             Assert.Equal(new object[] { "sky", false, 10, 20, 300, 500, true, true, "23:30", "07:00" },
                 new object[] { l.ThemeId, l.TopMost, l.X, l.Y, l.W, l.H, l.ColRem, l.QuietOff, l.QuietFrom, l.QuietTo });
+
+            // A value that cannot be decrypted here, as under another account, is saved back as it was.
+            File.WriteAllText(Store.FilePath(), "{\"DataGroups\":[{\"Id\":\"d\",\"Name\":\"Банк\",\"Items\":[{\"Id\":\"c\",\"Name\":\"Пароль\",\"Value\":\"enc:AAAA\"}]}]}");
+            Store.Save(Store.Load());
+            Assert.Contains("\"Value\":\"enc:AAAA\"", File.ReadAllText(Store.FilePath()));
         }
 
         [Fact]
