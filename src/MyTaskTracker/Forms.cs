@@ -80,12 +80,12 @@ public class ArchiveForm : BaseDialog {
         DateTime da;if(!string.IsNullOrEmpty(cur.ArchivedAt)&&DateTime.TryParseExact(cur.ArchivedAt,"yyyy-MM-dd HH:mm",System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out da))meta+="  ·  в архиве с "+da.ToString("dd.MM.yyyy HH:mm");
         else if(!string.IsNullOrEmpty(cur.ArchivedAt))meta+="  ·  в архиве с "+cur.ArchivedAt;
         Label ml=UI.Lbl(meta,Theme.F(7.5f),Theme.Muted,Theme.Card,UI.S(10),UI.S(23),row.Width-UI.S(74),UI.S(16));ml.AutoEllipsis=true;row.Controls.Add(ml);
-        Button restore=UI.RoundBtn("\uE845",Theme.Ico(8f),Theme.Accent,Theme.Inset,row.Width-UI.S(62),UI.S(10),UI.S(24));
+        Button restore=UI.RoundBtn(Icons.Restore,Theme.Ico(8f),Theme.Accent,Theme.Inset,row.Width-UI.S(62),UI.S(10),UI.S(24));
         // Restoring needs edit permission; deleting does not ask for it, only for confirmation.
         // Save runs before the rebuild so the list is redrawn from persisted state.
         restore.Click+=delegate{if(canEdit!=null&&!canEdit(this))return;cur.Archived=false;Store.Save(data);Build();if(onChange!=null)onChange();};
         ToolTip tr=new ToolTip();row.Disposed+=delegate{tr.Dispose();};tr.SetToolTip(restore,"Вернуть в активные («"+g2.Name+"»)");row.Controls.Add(restore);
-        Button del=UI.RoundBtn("\uE74D",Theme.Ico(8f),Theme.Muted,Theme.Inset,row.Width-UI.S(32),UI.S(10),UI.S(24));
+        Button del=UI.RoundBtn(Icons.Del,Theme.Ico(8f),Theme.Muted,Theme.Inset,row.Width-UI.S(32),UI.S(10),UI.S(24));
         del.FlatAppearance.MouseOverBackColor=Theme.Red;
         del.Click+=delegate{
           using(ConfirmDialog dlg=new ConfirmDialog("Удалить задачу «"+cur.Title+"» окончательно?")){

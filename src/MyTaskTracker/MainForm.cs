@@ -309,7 +309,7 @@ namespace MyTaskTracker
             title.Name = "title";
             title.AutoEllipsis = true;
             tip.SetToolTip(title, AppInfo.NameVersion); header.Controls.Add(title);
-            moreBtn = UI.Btn("\uE712", Theme.Ico(9f),
+            moreBtn = UI.Btn(Icons.More, Theme.Ico(9f),
                 lic.PendingUpdate != null ? Theme.Green : Theme.Muted, Theme.Head, 0, 0,
                 UI.S(30), UI.S(28));
             moreBtn.Name = "more";
@@ -323,7 +323,7 @@ namespace MyTaskTracker
                 "Доступно обновление " + lic.PendingUpdate.Version :
                 "Лицензия, обновления, о программе");
             header.Controls.Add(moreBtn);
-            Button pal = UI.Btn("\uE790", Theme.Ico(9f), Theme.Muted, Theme.Head, 0, 0,
+            Button pal = UI.Btn(Icons.Color, Theme.Ico(9f), Theme.Muted, Theme.Head, 0, 0,
                 UI.S(30), UI.S(28));
             pal.Name = "pal";
             pal.Click += delegate
@@ -338,16 +338,16 @@ namespace MyTaskTracker
             tip.SetToolTip(pal, "Тема оформления");
             header.Controls.Add(pal);
 
-            Button arch = UI.Btn("\uEC5B", Theme.Ico(9f), Theme.Muted, Theme.Head, 0, 0, UI.S(30), UI.S(28));
+            Button arch = UI.Btn(Icons.Archive, Theme.Ico(9f), Theme.Muted, Theme.Head, 0, 0, UI.S(30), UI.S(28));
             arch.Name = "arch";
             arch.Click += delegate { ShowArchive(); };
             tip.SetToolTip(arch, "Архив задач");
             header.Controls.Add(arch);
-            Button min = UI.Btn("\uE921", Theme.Ico(8f), Theme.Muted, Theme.Head, 0, 0, UI.S(30), UI.S(28));
+            Button min = UI.Btn(Icons.Min, Theme.Ico(8f), Theme.Muted, Theme.Head, 0, 0, UI.S(30), UI.S(28));
             min.Name = "min";
             min.Click += delegate { HideToTray(); };
             tip.SetToolTip(min, "Свернуть в трей"); header.Controls.Add(min);
-            Button close = UI.Btn("\uE8BB", Theme.Ico(8f), Theme.Muted, Theme.Head, 0, 0, UI.S(30), UI.S(28));
+            Button close = UI.Btn(Icons.Close, Theme.Ico(8f), Theme.Muted, Theme.Head, 0, 0, UI.S(30), UI.S(28));
             close.Name = "close";
             close.FlatAppearance.MouseOverBackColor = Theme.Red;
             close.Click += delegate { HideToTray(); };
@@ -943,14 +943,14 @@ namespace MyTaskTracker
             tog.FlatAppearance.MouseOverBackColor = Theme.Bg;
             tog.Click += toggle;
             sh.Controls.Add(tog);
-            Label chev = UI.Lbl(collapsed ? "\uE70D" : "\uE70E", Theme.Ico(7f), Theme.Muted, Theme.Bg,
+            Label chev = UI.Lbl(collapsed ? Icons.Down : Icons.Up, Theme.Ico(7f), Theme.Muted, Theme.Bg,
                 UI.S(2), 0, UI.S(16), UI.S(26));
             chev.TextAlign = ContentAlignment.MiddleCenter;
             chev.Click += toggle;
             chev.Cursor = Cursors.Hand;
             sh.Controls.Add(chev);
             chev.BringToFront();
-            Button an = UI.Btn("\uE710", Theme.Ico(9f), Theme.Accent, Theme.Bg,
+            Button an = UI.Btn(Icons.Add, Theme.Ico(9f), Theme.Accent, Theme.Bg,
                 w - UI.S(28), UI.S(1), UI.S(26), UI.S(24));
             an.Click += add;
             tip.SetToolTip(an, addTip); sh.Controls.Add(an);
@@ -1025,7 +1025,7 @@ namespace MyTaskTracker
         {
             var gh = new Panel { BackColor = Theme.Head };
             gh.SetBounds(0, y, w, UI.S(30));
-            Label chev = UI.Lbl(collapsed ? "\uE70D" : "\uE70E", Theme.Ico(7f), Theme.Muted, Theme.Head,
+            Label chev = UI.Lbl(collapsed ? Icons.Down : Icons.Up, Theme.Ico(7f), Theme.Muted, Theme.Head,
                 UI.S(4), 0, UI.S(18), UI.S(30));
             chev.TextAlign = ContentAlignment.MiddleCenter;
             chev.Cursor = Cursors.Hand;
@@ -1049,14 +1049,14 @@ namespace MyTaskTracker
             MakeDraggable(gh, dragKindOfGroup, null, groupObj, togAct);
             MakeDraggable(name, dragKindOfGroup, null, groupObj, togAct);
             int ib = UI.S(24);
-            Button delB = UI.Btn("\uE74D", Theme.Ico(7.5f), Theme.Muted, Theme.Head,
+            Button delB = UI.Btn(Icons.Del, Theme.Ico(7.5f), Theme.Muted, Theme.Head,
                 w - UI.S(26), UI.S(3), ib, ib);
             delB.FlatAppearance.MouseOverBackColor = Theme.Red;
             delB.Click += del; tip.SetToolTip(delB, delTip); gh.Controls.Add(delB);
-            Button renB = UI.Btn("\uE70F", Theme.Ico(7.5f), Theme.Muted, Theme.Head,
+            Button renB = UI.Btn(Icons.Edit, Theme.Ico(7.5f), Theme.Muted, Theme.Head,
                 w - UI.S(52), UI.S(3), ib, ib);
             renB.Click += rename; tip.SetToolTip(renB, "Переименовать"); gh.Controls.Add(renB);
-            Button addT = UI.Btn("\uE710", Theme.Ico(8.5f), Theme.Accent, Theme.Head,
+            Button addT = UI.Btn(Icons.Add, Theme.Ico(8.5f), Theme.Accent, Theme.Head,
                 w - UI.S(78), UI.S(3), ib, ib);
             addT.Click += add; tip.SetToolTip(addT, addTip); gh.Controls.Add(addT);
             content.Controls.Add(gh);
@@ -1099,7 +1099,7 @@ namespace MyTaskTracker
 
             Button sqr = UI.Btn("●", Theme.F(10f), StatusColor(cur.Status), Theme.Card,
                 UI.S(4), UI.S(5), UI.S(22), UI.S(22));
-            if (done) { sqr.Font = Theme.Ico(8f); sqr.Text = "\uE73E"; sqr.ForeColor = Theme.Green; }
+            if (done) { sqr.Font = Theme.Ico(8f); sqr.Text = Icons.Check; sqr.ForeColor = Theme.Green; }
             sqr.Click += delegate
             {
                 if (!CanEdit()) return;
@@ -1118,18 +1118,18 @@ namespace MyTaskTracker
             // кнопки строки (справа налево): свернуть, задать папку, открыть папку, архив, удалить
             bool hasFolder = !String.IsNullOrEmpty(cur.Folder);
             int fb = UI.S(22);
-            Button fix = UI.RoundBtn("\uEC50", Theme.Ico(7.5f), hasFolder ? Theme.Accent : Theme.Muted,
+            Button fix = UI.RoundBtn(Icons.Folder, Theme.Ico(7.5f), hasFolder ? Theme.Accent : Theme.Muted,
                 Theme.Inset, w - UI.S(78), UI.S(5), fb);
             fix.Click += delegate { OpenTaskFolder(cur); };
             tip.SetToolTip(fix, hasFolder ? "Открыть папку в проводнике:\n" + cur.Folder
                 : "Папка не задана — нажмите, чтобы выбрать");
             row.Controls.Add(fix);
-            Button pick = UI.RoundBtn("\uE71B", Theme.Ico(7.5f), Theme.Muted, Theme.Inset,
+            Button pick = UI.RoundBtn(Icons.SetFolder, Theme.Ico(7.5f), Theme.Muted, Theme.Inset,
                 w - UI.S(53), UI.S(5), fb);
             pick.Click += delegate { PickTaskFolder(cur); };
             tip.SetToolTip(pick, hasFolder ? "Изменить папку задачи" : "Задать папку задачи");
             row.Controls.Add(pick);
-            Button arch = UI.RoundBtn("\uEC5B", Theme.Ico(7.5f), Theme.Muted, Theme.Inset,
+            Button arch = UI.RoundBtn(Icons.Archive, Theme.Ico(7.5f), Theme.Muted, Theme.Inset,
                 w - UI.S(103), UI.S(5), fb);
             arch.Click += delegate
             {
@@ -1141,7 +1141,7 @@ namespace MyTaskTracker
                 Store.Save(data); Render(); Toast("В архив: " + cur.Title);
             };
             tip.SetToolTip(arch, "В архив"); row.Controls.Add(arch);
-            Button del = UI.RoundBtn("\uE74D", Theme.Ico(7.5f), Theme.Muted, Theme.Inset,
+            Button del = UI.RoundBtn(Icons.Del, Theme.Ico(7.5f), Theme.Muted, Theme.Inset,
                 w - UI.S(128), UI.S(5), fb);
             del.FlatAppearance.MouseOverBackColor = Theme.Red;
             del.Click += delegate
@@ -1151,7 +1151,7 @@ namespace MyTaskTracker
                     { grp.Tasks.Remove(cur); Store.Save(data); Render(); Toast("Задача удалена"); }
             };
             tip.SetToolTip(del, "Удалить задачу"); row.Controls.Add(del);
-            Button chev = UI.Btn(cur.Expanded ? "\uE70E" : "\uE70D", Theme.Ico(7f), Theme.Muted,
+            Button chev = UI.Btn(cur.Expanded ? Icons.Up : Icons.Down, Theme.Ico(7f), Theme.Muted,
                 Theme.Card, w - UI.S(28), UI.S(5), UI.S(24), UI.S(22));
             row.Controls.Add(chev);
 
@@ -1284,7 +1284,7 @@ namespace MyTaskTracker
                 row.Left = 0; row.Top = y; row.Width = w;
                 var rr = r;
 
-                Button sqr = UI.Btn(r.Done ? "\uE73E" : "●", r.Done ? Theme.Ico(8f) : Theme.F(10f),
+                Button sqr = UI.Btn(r.Done ? Icons.Check : "●", r.Done ? Theme.Ico(8f) : Theme.F(10f),
                     r.Done ? Theme.Green : WhenColor(r), cardBg, UI.S(4), UI.S(5), UI.S(22), UI.S(22));
                 sqr.Click += delegate
                 {
@@ -1309,7 +1309,7 @@ namespace MyTaskTracker
                 tip.SetToolTip(titL, r.Title + (r.IsRepeating ? "\nПовтор: " + Recur.Describe(r) : ""));
                 row.Controls.Add(titL);
 
-                Button chev = UI.Btn(r.Expanded ? "\uE70E" : "\uE70D", Theme.Ico(7f), Theme.Muted,
+                Button chev = UI.Btn(r.Expanded ? Icons.Up : Icons.Down, Theme.Ico(7f), Theme.Muted,
                     cardBg, w - UI.S(28), UI.S(5), UI.S(24), UI.S(22));
                 row.Controls.Add(chev);
                 Action toggle = delegate
@@ -1738,7 +1738,7 @@ namespace MyTaskTracker
             int bs = UI.S(26), gp = UI.S(2);
             int bx = w - UI.S(3) - bs;
 
-            Button rmv = UI.Btn("\uE74D", Theme.Ico(8f), Theme.Muted, Theme.Card, bx, UI.S(10), bs, bs);
+            Button rmv = UI.Btn(Icons.Del, Theme.Ico(8f), Theme.Muted, Theme.Card, bx, UI.S(10), bs, bs);
             rmv.FlatAppearance.MouseOverBackColor = Theme.Red;
             rmv.Click += delegate
             {
@@ -1749,7 +1749,7 @@ namespace MyTaskTracker
             tip.SetToolTip(rmv, "Удалить"); row.Controls.Add(rmv);
             bx -= bs + gp;
 
-            Button edt = UI.Btn("\uE70F", Theme.Ico(8f), Theme.Muted, Theme.Card, bx, UI.S(10), bs, bs);
+            Button edt = UI.Btn(Icons.Edit, Theme.Ico(8f), Theme.Muted, Theme.Card, bx, UI.S(10), bs, bs);
             edt.Click += delegate
             {
                 if (!CanEdit()) return;
@@ -1763,7 +1763,7 @@ namespace MyTaskTracker
             tip.SetToolTip(edt, "Изменить"); row.Controls.Add(edt);
             bx -= bs + gp;
 
-            Button cpy = UI.Btn("\uE8C8", Theme.Ico(8f), Theme.Accent, Theme.Card, bx, UI.S(10), bs, bs);
+            Button cpy = UI.Btn(Icons.Copy, Theme.Ico(8f), Theme.Accent, Theme.Card, bx, UI.S(10), bs, bs);
             cpy.Click += delegate
             {
                 try
@@ -1781,7 +1781,7 @@ namespace MyTaskTracker
 
             if (cur.Secret)
             {
-                Button eye = UI.Btn("\uE7B3", Theme.Ico(8f), shown ? Theme.Accent : Theme.Muted,
+                Button eye = UI.Btn(Icons.Eye, Theme.Ico(8f), shown ? Theme.Accent : Theme.Muted,
                     Theme.Card, bx, UI.S(10), bs, bs);
                 eye.Click += delegate
                 {

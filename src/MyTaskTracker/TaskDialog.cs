@@ -29,7 +29,7 @@ namespace MyTaskTracker
             head.SetBounds(1, 1, w - 2, UI.S(34));
             var t = UI.Lbl(caption, Theme.FB(9.5f), Theme.Text, Theme.Head, UI.S(12), 0, w - UI.S(60), UI.S(34));
             head.Controls.Add(t);
-            var x = UI.Btn("\uE8BB", Theme.Ico(8f), Theme.Muted, Theme.Head, w - UI.S(36), UI.S(4), UI.S(28), UI.S(26));
+            var x = UI.Btn(Icons.Close, Theme.Ico(8f), Theme.Muted, Theme.Head, w - UI.S(36), UI.S(4), UI.S(28), UI.S(26));
             x.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };
             head.Controls.Add(x);
             // Releasing capture and sending WM_NCLBUTTONDOWN with HTCAPTION (0xA1, 2) makes
