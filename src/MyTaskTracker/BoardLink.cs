@@ -184,7 +184,7 @@ namespace MyTaskTracker
                 // Only one generated sound plays at a time. The previous player is stopped before
                 // being replaced.
                 if (player != null) { try { player.Stop(); } catch { } }
-                player = new System.Media.SoundPlayer(new MemoryStream(Wav(id ?? "pip")));
+                player = new SoundPlayer(new MemoryStream(Wav(id ?? "pip")));
                 player.Play();
             }
             catch { }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Json;
@@ -71,13 +72,13 @@ namespace MyTaskTracker
                     var ser = new DataContractJsonSerializer(typeof(AppData));
                     AppData d = (AppData)ser.ReadObject(fs);
                     if (d == null) return null;
-                    if (d.Tasks == null) d.Tasks = new System.Collections.Generic.List<TaskItem>();
-                    if (d.Groups == null) d.Groups = new System.Collections.Generic.List<TaskGroup>();
-                    if (d.Creds == null) d.Creds = new System.Collections.Generic.List<CredItem>();
-                    if (d.DataGroups == null) d.DataGroups = new System.Collections.Generic.List<DataGroup>();
-                    if (d.Reminders == null) d.Reminders = new System.Collections.Generic.List<Reminder>();
-                    foreach (TaskGroup gg in d.Groups) if (gg.Tasks == null) gg.Tasks = new System.Collections.Generic.List<TaskItem>();
-                    foreach (DataGroup dg0 in d.DataGroups) if (dg0.Items == null) dg0.Items = new System.Collections.Generic.List<CredItem>();
+                    if (d.Tasks == null) d.Tasks = new List<TaskItem>();
+                    if (d.Groups == null) d.Groups = new List<TaskGroup>();
+                    if (d.Creds == null) d.Creds = new List<CredItem>();
+                    if (d.DataGroups == null) d.DataGroups = new List<DataGroup>();
+                    if (d.Reminders == null) d.Reminders = new List<Reminder>();
+                    foreach (TaskGroup tg in d.Groups) if (tg.Tasks == null) tg.Tasks = new List<TaskItem>();
+                    foreach (DataGroup dg in d.DataGroups) if (dg.Items == null) dg.Items = new List<CredItem>();
                     // A loaded file with no theme gets "graphite". A new state from Fresh gets
                     // "obvemex".
                     if (string.IsNullOrEmpty(d.ThemeId)) d.ThemeId = "graphite";
@@ -87,7 +88,7 @@ namespace MyTaskTracker
                         TaskGroup g = d.Groups.FirstOrDefault();
                         if (g == null)
                         {
-                            g = new TaskGroup { Id = Guid.NewGuid().ToString("N").Substring(0, 12), Name = "Мои", Tasks = new System.Collections.Generic.List<TaskItem>() };
+                            g = new TaskGroup { Id = Guid.NewGuid().ToString("N").Substring(0, 12), Name = "Мои", Tasks = new List<TaskItem>() };
                             d.Groups.Add(g);
                         }
                         // Inserting at index 0 puts the old flat tasks ahead of the tasks already
@@ -120,7 +121,7 @@ namespace MyTaskTracker
             // Groups are matched by exact name, and the first match wins.
             DataGroup g = d.DataGroups.FirstOrDefault(x => x.Name == name);
             if (g != null) return g;
-            g = new DataGroup { Id = Guid.NewGuid().ToString("N").Substring(0, 12), Name = name, Collapsed = collapsed, Items = new System.Collections.Generic.List<CredItem>() };
+            g = new DataGroup { Id = Guid.NewGuid().ToString("N").Substring(0, 12), Name = name, Collapsed = collapsed, Items = new List<CredItem>() };
             d.DataGroups.Add(g);
             return g;
         }
@@ -138,19 +139,19 @@ namespace MyTaskTracker
                 // after a load followed by a save.
                 var o = new AppData
                 {
-                    Tasks = new System.Collections.Generic.List<TaskItem>(),
-                    Creds = new System.Collections.Generic.List<CredItem>(),
+                    Tasks = new List<TaskItem>(),
+                    Creds = new List<CredItem>(),
                     Groups = d.Groups,
                     TopMost = d.TopMost, X = d.X, Y = d.Y, W = d.W, H = d.H,
                     ColTasks = d.ColTasks, ColData = d.ColData, ColRem = d.ColRem, Reminders = d.Reminders,
                     Seeded = d.Seeded, SeededGroups = d.SeededGroups, SeededPersonal = d.SeededPersonal, SeededIpBank = d.SeededIpBank,
                     ThemeId = d.ThemeId, SecretsMasked = d.SecretsMasked,
                     QuietOff = d.QuietOff, QuietFrom = d.QuietFrom, QuietTo = d.QuietTo,
-                    DataGroups = new System.Collections.Generic.List<DataGroup>()
+                    DataGroups = new List<DataGroup>()
                 };
                 foreach (DataGroup g in d.DataGroups)
                 {
-                    DataGroup ng = new DataGroup { Id = g.Id, Name = g.Name, Collapsed = g.Collapsed, Items = new System.Collections.Generic.List<CredItem>() };
+                    DataGroup ng = new DataGroup { Id = g.Id, Name = g.Name, Collapsed = g.Collapsed, Items = new List<CredItem>() };
                     foreach (CredItem c in g.Items)
                         ng.Items.Add(new CredItem { Id = c.Id, Name = c.Name, Secret = c.Secret, Value = Protect(c.Value) });
                     o.DataGroups.Add(ng);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -108,14 +109,14 @@ namespace MyTaskTracker
     public class PhonePick : Panel
     {
         public const int MaxRows = 8;
-        private readonly System.Collections.Generic.List<long> ids = new System.Collections.Generic.List<long>();
-        private readonly System.Collections.Generic.List<CheckBox> boxes = new System.Collections.Generic.List<CheckBox>();
+        private readonly List<long> ids = new List<long>();
+        private readonly List<CheckBox> boxes = new List<CheckBox>();
 
         /// <summary>
         /// An empty current value means "all phones", so every box starts checked; otherwise only
         /// ids found in the parsed set are checked.
         /// </summary>
-        public PhonePick(System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<long, string>> phones, string current)
+        public PhonePick(List<KeyValuePair<long, string>> phones, string current)
         {
             BackColor = Theme.Bg;
             var sel = PhoneSet.Parse(current);
@@ -160,7 +161,7 @@ namespace MyTaskTracker
         {
             get
             {
-                var sel = new System.Collections.Generic.List<long>();
+                var sel = new List<long>();
                 for (int i = 0; i < boxes.Count; i++)
                     if (boxes[i].Checked) sel.Add(ids[i]);
                 // все выбраны = обычная задача (телефон контакта)
@@ -185,7 +186,7 @@ namespace MyTaskTracker
         public int RGroup;
 
         // it == null: создание задачи; иначе редактирование существующей
-        public TaskDialog(TaskItem it, System.Collections.Generic.List<TaskGroup> groups, int groupIndex, System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<long, string>> phones)
+        public TaskDialog(TaskItem it, List<TaskGroup> groups, int groupIndex, List<KeyValuePair<long, string>> phones)
             : base(it == null ? "НОВАЯ ЗАДАЧА" : "РЕДАКТИРОВАТЬ ЗАДАЧУ", UI.S(460), UI.S((phones == null || phones.Count <= 1) ? 420 : 420 + 2 + PhonePick.HeightFor(phones.Count) + 28))
         {
             int pad = UI.S(20);

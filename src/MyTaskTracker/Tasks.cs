@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Media;
 using System.Runtime.Serialization;
 using System.Windows.Forms;
@@ -19,7 +20,7 @@ namespace MyTaskTracker
         [DataMember] public string Title;
         [DataMember] public string Desc;
         [DataMember] public string Status;
-    [DataMember] public string Folder;
+        [DataMember] public string Folder;
         [DataMember] public bool Expanded;      // раскрыта ли панель описания в общей вью
         [DataMember] public bool Archived;      // архивная задача (только в полной вью)
         [DataMember] public string ArchivedAt;  // дата перемещения в архив (ticks)
@@ -55,7 +56,7 @@ namespace MyTaskTracker
             l.Sort();
             // Sorting happens before Distinct, so the output is ascending with no repeats. For
             // example, [3, 1, 3] gives "1,3".
-            return string.Join(",", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Distinct(l), x => x.ToString())));
+            return string.Join(",", l.Distinct().Select(x => x.ToString()).ToArray());
         }
 
         /// В JSON-массив чисел (для записи в пункт плана — как это сделает сервер).

@@ -75,14 +75,14 @@ namespace MyTaskTracker
         /// <summary>
         /// Each call creates a new Font, and the caller owns it.
         /// </summary>
-        public static System.Drawing.Font F(float s) { return new System.Drawing.Font("Segoe UI", s); }
-        public static System.Drawing.Font FB(float s) { return new System.Drawing.Font("Segoe UI", s, System.Drawing.FontStyle.Bold); }
-        public static System.Drawing.Font FS(float s) { return new System.Drawing.Font("Segoe UI", s, System.Drawing.FontStyle.Strikeout); }
-        public static System.Drawing.Font Mono(float s) { return new System.Drawing.Font("Consolas", s); }
+        public static Font F(float s) { return new Font("Segoe UI", s); }
+        public static Font FB(float s) { return new Font("Segoe UI", s, FontStyle.Bold); }
+        public static Font FS(float s) { return new Font("Segoe UI", s, FontStyle.Strikeout); }
+        public static Font Mono(float s) { return new Font("Consolas", s); }
         /// <summary>
         /// This is an icon font. Text drawn with it shows symbols rather than letters.
         /// </summary>
-        public static System.Drawing.Font Ico(float s) { return new System.Drawing.Font("Segoe MDL2 Assets", s); }
+        public static Font Ico(float s) { return new Font("Segoe MDL2 Assets", s); }
     }
 
     // Цвета меню по текущей теме.

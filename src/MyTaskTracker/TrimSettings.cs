@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Security.Cryptography;
@@ -290,7 +291,7 @@ namespace MyTaskTracker
     {
         private readonly BoardLink board;
         private Label lblState;
-        private readonly System.Collections.Generic.List<Control> dyn = new System.Collections.Generic.List<Control>();
+        private readonly List<Control> dyn = new List<Control>();
 
         public PhonesDialog(BoardLink b)
             : base("Подключённые телефоны", UI.S(380), UI.S(200))
@@ -313,7 +314,7 @@ namespace MyTaskTracker
             });
         }
 
-        private void Build(System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<long, string>> list, string err)
+        private void Build(List<KeyValuePair<long, string>> list, string err)
         {
             // Controls made by the previous build are removed and disposed before the list is
             // rebuilt, so reloading does not stack duplicate rows.
