@@ -191,26 +191,26 @@ namespace MyTaskTracker
         {
             int pad = UI.S(20);
             int y = UI.S(48);
-            Controls.Add(this.Cap("НАЗВАНИЕ", pad, y, UI.S(150)));
-            Controls.Add(this.Cap("СТАТУС", UI.S(190), y, UI.S(120)));
-            Controls.Add(this.Cap("ГРУППА", UI.S(330), y, UI.S(110)));
+            Controls.Add(Cap("НАЗВАНИЕ", pad, y, UI.S(150)));
+            Controls.Add(Cap("СТАТУС", UI.S(190), y, UI.S(120)));
+            Controls.Add(Cap("ГРУППА", UI.S(330), y, UI.S(110)));
             y += UI.S(16);
-            tbTitle = this.MakeBox(pad, y, UI.S(150), UI.S(26), false);
+            tbTitle = MakeBox(pad, y, UI.S(150), UI.S(26), false);
             Controls.Add(tbTitle);
-            cbStatus = this.MakeCombo(UI.S(190), y, UI.S(120));
+            cbStatus = MakeCombo(UI.S(190), y, UI.S(120));
             cbStatus.Items.AddRange(new object[] { "Новая", "В работе", "Готово" });
             Controls.Add(cbStatus);
-            cbGroup = this.MakeCombo(UI.S(330), y, UI.S(110));
+            cbGroup = MakeCombo(UI.S(330), y, UI.S(110));
             Controls.Add(cbGroup);
             y += UI.S(42);
-            Controls.Add(this.Cap("ОПИСАНИЕ", pad, y, UI.S(300)));
+            Controls.Add(Cap("ОПИСАНИЕ", pad, y, UI.S(300)));
             y += UI.S(16);
-            tbDesc = this.MakeBox(pad, y, UI.S(415), UI.S(70), true);
+            tbDesc = MakeBox(pad, y, UI.S(415), UI.S(70), true);
             Controls.Add(tbDesc);
             y += UI.S(84);
-            Controls.Add(this.Cap("ПАПКА (ИЗ ПРОВОДНИКА)", pad, y, UI.S(300)));
+            Controls.Add(Cap("ПАПКА (ИЗ ПРОВОДНИКА)", pad, y, UI.S(300)));
             y += UI.S(16);
-            tbFolder = this.MakeBox(pad, y, UI.S(375), UI.S(26), false);
+            tbFolder = MakeBox(pad, y, UI.S(375), UI.S(26), false);
             Controls.Add(tbFolder);
             y += UI.S(34);
             // The picker appears only when the contact has two or more phones; with one or none,
@@ -218,7 +218,7 @@ namespace MyTaskTracker
             if (phones != null && phones.Count > 1)
             {
                 // телефоны контакта – множественный выбор (галочки)
-                Controls.Add(this.Cap("ТЕЛЕФОНЫ", pad, y, UI.S(300)));
+                Controls.Add(Cap("ТЕЛЕФОНЫ", pad, y, UI.S(300)));
                 y += UI.S(16);
                 pick = new PhonePick(phones, it == null ? "" : it.Phones);
                 pick.SetBounds(pad, y, UI.S(415), PhonePick.HeightFor(phones.Count));
@@ -231,7 +231,7 @@ namespace MyTaskTracker
             // The browse button sits to the right of the folder box (UI.S(20) + UI.S(375) =
             // UI.S(395), then a gap) and lines up with its top.
             Button br = UI.Btn("...", Theme.FB(9.5f), Theme.Text, Theme.Head, UI.S(405), tbFolder.Top, UI.S(30), UI.S(26));
-            br.Click += CB;
+            br.Click += BrowseFolder;
             Controls.Add(br);
             // заполнение
             if (it != null) tbTitle.Text = it.Title;
@@ -277,7 +277,7 @@ namespace MyTaskTracker
             Shown += (s, e) => tbTitle.Focus();
         }
 
-        void CB(object sender, EventArgs e)
+        void BrowseFolder(object sender, EventArgs e)
         {
             string start = tbFolder.Text.Trim();
             string p = FolderPicker.Pick(this, "Папка задачи", start);
