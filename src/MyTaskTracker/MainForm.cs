@@ -1118,12 +1118,12 @@ namespace MyTaskTracker
             // кнопки строки (справа налево): свернуть, задать папку, открыть папку, архив, удалить
             bool hasFolder = !String.IsNullOrEmpty(cur.Folder);
             int fb = UI.S(22);
-            Button fix = UI.RoundBtn(Icons.Folder, Theme.Ico(7.5f), hasFolder ? Theme.Accent : Theme.Muted,
+            Button open = UI.RoundBtn(Icons.Folder, Theme.Ico(7.5f), hasFolder ? Theme.Accent : Theme.Muted,
                 Theme.Inset, w - UI.S(78), UI.S(5), fb);
-            fix.Click += delegate { OpenTaskFolder(cur); };
-            tip.SetToolTip(fix, hasFolder ? "Открыть папку в проводнике:\n" + cur.Folder
+            open.Click += delegate { OpenTaskFolder(cur); };
+            tip.SetToolTip(open, hasFolder ? "Открыть папку в проводнике:\n" + cur.Folder
                 : "Папка не задана — нажмите, чтобы выбрать");
-            row.Controls.Add(fix);
+            row.Controls.Add(open);
             Button pick = UI.RoundBtn(Icons.SetFolder, Theme.Ico(7.5f), Theme.Muted, Theme.Inset,
                 w - UI.S(53), UI.S(5), fb);
             pick.Click += delegate { PickTaskFolder(cur); };
